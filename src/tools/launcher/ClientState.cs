@@ -1,0 +1,150 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Security.Cryptography;
+using System.Text;
+
+namespace SeasonSix.Launcher {
+    [System.Runtime.Serialization.DataContractAttribute]
+    public sealed class ReleaseManifest {
+        [System.Runtime.Serialization.DataMemberAttribute(Name="schema")] public int Schema;
+        [System.Runtime.Serialization.DataMemberAttribute(Name="release")] public string Release;
+        [System.Runtime.Serialization.DataMemberAttribute(Name="sequence")] public long Sequence;
+        [System.Runtime.Serialization.DataMemberAttribute(Name="connectHost")] public string ConnectHost;
+        [System.Runtime.Serialization.DataMemberAttribute(Name="connectPort")] public int ConnectPort;
+        [System.Runtime.Serialization.DataMemberAttribute(Name="engine")] public DownloadPackage Engine;
+        [System.Runtime.Serialization.DataMemberAttribute(Name="bootstrap")] public DownloadPackage Bootstrap;
+        [System.Runtime.Serialization.DataMemberAttribute(Name="packages")] public System.Collections.Generic.List<DownloadPackage> Packages;
+        [System.Runtime.Serialization.DataMemberAttribute(Name="files")] public System.Collections.Generic.List<ClientFile> Files;
+        [System.Runtime.Serialization.DataMemberAttribute(Name="seedFiles")] public System.Collections.Generic.List<ClientFile> SeedFiles;
+        [System.Runtime.Serialization.DataMemberAttribute(Name="retiredFiles")] public System.Collections.Generic.List<ClientFile> RetiredFiles;
+        [System.Runtime.Serialization.DataMemberAttribute(Name="requiredFiles", EmitDefaultValue=false)] public System.Collections.Generic.List<string> RequiredFiles;
+    }
+
+    [System.Runtime.Serialization.DataContractAttribute]
+    public sealed class ClientFile {
+        [System.Runtime.Serialization.DataMemberAttribute(Name="path")] public string Path;
+        [System.Runtime.Serialization.DataMemberAttribute(Name="sha256")] public string Sha256;
+        [System.Runtime.Serialization.DataMemberAttribute(Name="size")] public long Size;
+        [System.Runtime.Serialization.DataMemberAttribute(Name="package")] public string Package;
+        [System.Runtime.Serialization.DataMemberAttribute(Name="entry")] public string Entry;
+    }
+
+    [System.Runtime.Serialization.DataContractAttribute]
+    public sealed class DownloadPackage {
+        [System.Runtime.Serialization.DataMemberAttribute(Name="id")] public string Id;
+        [System.Runtime.Serialization.DataMemberAttribute(Name="url")] public string Url;
+        [System.Runtime.Serialization.DataMemberAttribute(Name="sha256")] public string Sha256;
+        [System.Runtime.Serialization.DataMemberAttribute(Name="size")] public long Size;
+    }
+
+    [System.Runtime.Serialization.DataContractAttribute]
+    public sealed class SignedEnvelope {
+        [System.Runtime.Serialization.DataMemberAttribute(Name="payload")] public string Payload;
+        [System.Runtime.Serialization.DataMemberAttribute(Name="signature")] public string Signature;
+    }
+
+    public static class FileIntegrity {
+        [System.Runtime.InteropServices.DllImport("kernel32.dll", SetLastError=true)]
+        static extern IntPtr OpenProcess(uint access, bool inherit, int processId);
+
+        [System.Runtime.InteropServices.DllImport("kernel32.dll", CharSet=System.Runtime.InteropServices.CharSet.Unicode, SetLastError=true)]
+        static extern bool QueryFullProcessImageName(IntPtr process, uint flags, StringBuilder path, ref int size);
+
+        [System.Runtime.InteropServices.DllImport("kernel32.dll", SetLastError=true)]
+        static extern bool GetExitCodeProcess(IntPtr process, out uint exitCode);
+
+        [System.Runtime.InteropServices.DllImport("kernel32.dll")]
+        static extern bool CloseHandle(IntPtr handle);
+
+        static string ProcessImage(int processId) {
+            var process = OpenProcess(0x1000, false, processId);
+            if (process == IntPtr.Zero) {
+                if (System.Runtime.InteropServices.Marshal.GetLastWin32Error() == 87) return null;
+                throw new IOException("Cannot check an open game window. Close it normally before trying again.");
+            }
+            try {
+                var path = new StringBuilder(32768);
+                int size = path.Capacity;
+                if (QueryFullProcessImageName(process, 0, path, ref size)) return path.ToString();
+                uint code;
+                if (GetExitCodeProcess(process, out code) && code != 259) return null;
+                throw new IOException("Cannot check an open game window. Close it normally before trying again.");
+            } finally { CloseHandle(process); }
+        }
+
+        public static string Hash(string path) {
+            using (var file = File.OpenRead(path)) {
+                using (var sha = SHA256.Create()) return Hex(sha.ComputeHash(file));
+            }
+        }
+
+        public static string Hex(byte[] bytes) { return BitConverter.ToString(bytes).Replace("-", ""); }
+
+        public static bool IsHash(string value) {
+            if (value == null || value.Length != 64) return false;
+            foreach (char c in value) if (!Uri.IsHexDigit(c)) return false;
+            return true;
+        }
+
+        public static string SafePath(string root, string relative, bool checkExistingLinks = true) {
+            if (string.IsNullOrWhiteSpace(relative) || relative.Length > 220 || relative.IndexOf(':') >= 0 || Path.IsPathRooted(relative))
+                throw new InvalidDataException("Invalid client file path.");
+            string[] parts = relative.Replace('\\', '/').Split('/');
+            foreach (string part in parts) {
+                if (part.Length == 0 || part == "." || part == ".." || part.EndsWith(".") || part.EndsWith(" ") || part.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0)
+                    throw new InvalidDataException("Unsafe client file path.");
+                string name = part.Split('.')[0].ToUpperInvariant();
+                if (name == "CON" || name == "PRN" || name == "AUX" || name == "NUL" || (name.Length == 4 && (name.StartsWith("COM") || name.StartsWith("LPT")) && char.IsDigit(name[3])))
+                    throw new InvalidDataException("Reserved client file path.");
+            }
+            string canonicalRoot = Path.GetFullPath(root).TrimEnd('\\');
+            string path = Path.GetFullPath(Path.Combine(canonicalRoot, relative.Replace('/', '\\')));
+            if (!path.StartsWith(canonicalRoot + "\\", StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Client file leaves the selected folder.");
+            if (!checkExistingLinks) return path;
+            for (string current = path; current != null && !string.Equals(current, canonicalRoot, StringComparison.OrdinalIgnoreCase); current = Path.GetDirectoryName(current)) {
+                if ((File.Exists(current) || Directory.Exists(current)) && (File.GetAttributes(current) & FileAttributes.ReparsePoint) != 0)
+                    throw new IOException("A linked file or folder prevents a safe update: " + relative);
+            }
+            return path;
+        }
+
+        public static int CountRunningGames(string root) {
+            var expected = Path.Combine(Path.GetFullPath(root), "Main.exe");
+            int count = 0;
+            foreach (var process in Process.GetProcessesByName("Main")) {
+                using (process) {
+                    var image = ProcessImage(process.Id);
+                    if (string.Equals(image, expected, StringComparison.OrdinalIgnoreCase)) count++;
+                }
+            }
+            return count;
+        }
+
+        public static void RequireGameClosed(string root) {
+            if (CountRunningGames(root) != 0)
+                throw new IOException("Close both Season 6 game windows normally before updating or repairing.");
+        }
+
+        public static FileStream AcquireClientLock(string root) {
+            string path = SafePath(root, ".s6-launcher/update.lock", true);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            return new FileStream(path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+        }
+
+        public static string RootKey(string root) {
+            using (var sha = SHA256.Create()) return Hex(sha.ComputeHash(Encoding.UTF8.GetBytes(Path.GetFullPath(root).ToUpperInvariant()))).Substring(0, 24);
+        }
+
+        public static void AtomicWrite(string destination, byte[] bytes) {
+            Directory.CreateDirectory(Path.GetDirectoryName(destination));
+            string temporary = destination + ".pending-" + Guid.NewGuid().ToString("N");
+            File.WriteAllBytes(temporary, bytes);
+            if (File.Exists(destination)) File.Replace(temporary, destination, null); else File.Move(temporary, destination);
+        }
+
+        public static void AtomicWriteMarkerMove(string source, string destination) {
+            if (File.Exists(destination)) File.Replace(source, destination, null); else File.Move(source, destination);
+        }
+    }
+}
