@@ -41,7 +41,7 @@ namespace SeasonSix.Launcher
                 {
                     content.Headers.ContentType=new MediaTypeHeaderValue("application/json");
                     http.DefaultRequestHeaders.CacheControl=new CacheControlHeaderValue{NoCache=true,NoStore=true};
-                    using(HttpResponseMessage response=await http.PostAsync(Endpoint+action,content).ConfigureAwait(false))
+                    using(HttpResponseMessage response=await http.PostAsync((Environment.GetEnvironmentVariable("S6_RECOVERY_ENDPOINT")??Endpoint)+action,content).ConfigureAwait(false))
                     {
                         byte[] raw=await response.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
                         RecoveryReply reply;

@@ -44,7 +44,7 @@ namespace SeasonSix.Launcher
         private int focusIndex = -1;
         private string hover;
         private bool probing, closing;
-        protected string StatusHost = "203.0.113.10";
+        protected string StatusHost = Environment.GetEnvironmentVariable("S6_STATUS_HOST") ?? "203.0.113.10";
         protected int StatusPort = 44406;
         protected Func<string, int, Task<bool>> Probe = ProbeGameAsync;
         protected Action<string> OpenLink = OpenVerifiedLink;

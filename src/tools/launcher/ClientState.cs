@@ -98,9 +98,9 @@ namespace SeasonSix.Launcher {
                 if (name == "CON" || name == "PRN" || name == "AUX" || name == "NUL" || (name.Length == 4 && (name.StartsWith("COM") || name.StartsWith("LPT")) && char.IsDigit(name[3])))
                     throw new InvalidDataException("Reserved client file path.");
             }
-            string canonicalRoot = Path.GetFullPath(root).TrimEnd('\\');
-            string path = Path.GetFullPath(Path.Combine(canonicalRoot, relative.Replace('/', '\\')));
-            if (!path.StartsWith(canonicalRoot + "\\", StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Client file leaves the selected folder.");
+            string canonicalRoot = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar);
+            string path = Path.GetFullPath(Path.Combine(canonicalRoot, relative.Replace('/', Path.DirectorySeparatorChar)));
+            if (!path.StartsWith(canonicalRoot + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Client file leaves the selected folder.");
             if (!checkExistingLinks) return path;
             for (string current = path; current != null && !string.Equals(current, canonicalRoot, StringComparison.OrdinalIgnoreCase); current = Path.GetDirectoryName(current)) {
                 if ((File.Exists(current) || Directory.Exists(current)) && (File.GetAttributes(current) & FileAttributes.ReparsePoint) != 0)
