@@ -79,7 +79,7 @@ namespace SeasonSix.Launcher
         public static T Deserialize<T>(byte[] raw)
         {
             try { using(var stream=new MemoryStream(raw)) return (T)new DataContractJsonSerializer(typeof(T)).ReadObject(stream); }
-            catch(Exception ex) when(ex is SerializationException||ex is System.Xml.XmlException) { throw new InvalidDataException("Malformed "+typeof(T).Name+" JSON."); }
+            catch(Exception ex) when(ex is SerializationException||ex is System.Xml.XmlException||ex is System.Reflection.TargetInvocationException) { throw new InvalidDataException("Malformed "+typeof(T).Name+" JSON."); }
         }
     }
 }
