@@ -86,7 +86,7 @@ namespace SeasonSix.Launcher.Tests
         AccountRecoveryForm Recovery(string account, string password)
         {
             Environment.SetEnvironmentVariable("S6_RECOVERY_ENDPOINT", standIn.Server.Url + "recovery/");
-            WindowsFormsSynchronizationContext.AutoInstall = false;
+            WindowsFormsSynchronizationContext.AutoInstall = false; // no message loop runs here
             var form = new AccountRecoveryForm();
             form.Account.Text = account; form.Password.Text = password;
             return form;

@@ -48,6 +48,7 @@ namespace SeasonSix.Launcher.Tests
         [Fact]
         public async Task ProbeFollowsTheGamePorts()
         {
+            WindowsFormsSynchronizationContext.AutoInstall = false; // no message loop runs here
             using var skin = new Skin();
             var server = new StandInServer(StandIn.FreePort(), typeof(SkinTests).Assembly.Location);
             Assert.True(await skin.ProbeServer());
