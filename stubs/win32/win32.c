@@ -43,11 +43,12 @@ int UpdateLayeredWindow(intptr_t window, void *screen, POINT *at, SIZE *size, DC
     return 1;
 }
 
+static int running(int pid) { char path[64]; snprintf(path, sizeof path, "/proc/%d", pid); return access(path, F_OK) == 0; }
+
 /* A process handle is its pid; a process that is gone fails with ERROR_INVALID_PARAMETER (87). */
 intptr_t OpenProcess(unsigned rights, int inherit, int pid)
 {
-    char path[64]; snprintf(path, sizeof path, "/proc/%d", pid);
-    if (access(path, F_OK) != 0) { errno = 87; return 0; }
+    if (!running(pid)) { errno = 87; return 0; }
     return pid;
 }
 
@@ -69,8 +70,7 @@ int QueryFullProcessImageName(intptr_t process, unsigned flags, uint16_t *name, 
 
 int GetExitCodeProcess(intptr_t process, unsigned *code)
 {
-    char path[64]; snprintf(path, sizeof path, "/proc/%d", (int)process);
-    *code = access(path, F_OK) == 0 ? 259 : 0;                /* STILL_ACTIVE while it runs */
+    *code = running((int)process) ? 259 : 0;                  /* STILL_ACTIVE while it runs */
     return 1;
 }
 
