@@ -1,66 +1,69 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Runtime.InteropServices;
+using System.Runtime.Serialization;
 using System.Security.Cryptography;
 using System.Text;
 
 namespace SeasonSix.Launcher {
-    [System.Runtime.Serialization.DataContractAttribute]
+    [DataContract]
     public sealed class ReleaseManifest {
-        [System.Runtime.Serialization.DataMemberAttribute(Name="schema")] public int Schema;
-        [System.Runtime.Serialization.DataMemberAttribute(Name="release")] public string Release;
-        [System.Runtime.Serialization.DataMemberAttribute(Name="sequence")] public long Sequence;
-        [System.Runtime.Serialization.DataMemberAttribute(Name="connectHost")] public string ConnectHost;
-        [System.Runtime.Serialization.DataMemberAttribute(Name="connectPort")] public int ConnectPort;
-        [System.Runtime.Serialization.DataMemberAttribute(Name="engine")] public DownloadPackage Engine;
-        [System.Runtime.Serialization.DataMemberAttribute(Name="bootstrap")] public DownloadPackage Bootstrap;
-        [System.Runtime.Serialization.DataMemberAttribute(Name="packages")] public System.Collections.Generic.List<DownloadPackage> Packages;
-        [System.Runtime.Serialization.DataMemberAttribute(Name="files")] public System.Collections.Generic.List<ClientFile> Files;
-        [System.Runtime.Serialization.DataMemberAttribute(Name="seedFiles")] public System.Collections.Generic.List<ClientFile> SeedFiles;
-        [System.Runtime.Serialization.DataMemberAttribute(Name="retiredFiles")] public System.Collections.Generic.List<ClientFile> RetiredFiles;
-        [System.Runtime.Serialization.DataMemberAttribute(Name="requiredFiles", EmitDefaultValue=false)] public System.Collections.Generic.List<string> RequiredFiles;
+        [DataMember(Name="schema")] public int Schema;
+        [DataMember(Name="release")] public string Release;
+        [DataMember(Name="sequence")] public long Sequence;
+        [DataMember(Name="connectHost")] public string ConnectHost;
+        [DataMember(Name="connectPort")] public int ConnectPort;
+        [DataMember(Name="engine")] public DownloadPackage Engine;
+        [DataMember(Name="bootstrap")] public DownloadPackage Bootstrap;
+        [DataMember(Name="packages")] public List<DownloadPackage> Packages;
+        [DataMember(Name="files")] public List<ClientFile> Files;
+        [DataMember(Name="seedFiles")] public List<ClientFile> SeedFiles;
+        [DataMember(Name="retiredFiles")] public List<ClientFile> RetiredFiles;
+        [DataMember(Name="requiredFiles", EmitDefaultValue=false)] public List<string> RequiredFiles;
     }
 
-    [System.Runtime.Serialization.DataContractAttribute]
+    [DataContract]
     public sealed class ClientFile {
-        [System.Runtime.Serialization.DataMemberAttribute(Name="path")] public string Path;
-        [System.Runtime.Serialization.DataMemberAttribute(Name="sha256")] public string Sha256;
-        [System.Runtime.Serialization.DataMemberAttribute(Name="size")] public long Size;
-        [System.Runtime.Serialization.DataMemberAttribute(Name="package")] public string Package;
-        [System.Runtime.Serialization.DataMemberAttribute(Name="entry")] public string Entry;
+        [DataMember(Name="path")] public string Path;
+        [DataMember(Name="sha256")] public string Sha256;
+        [DataMember(Name="size")] public long Size;
+        [DataMember(Name="package")] public string Package;
+        [DataMember(Name="entry")] public string Entry;
     }
 
-    [System.Runtime.Serialization.DataContractAttribute]
+    [DataContract]
     public sealed class DownloadPackage {
-        [System.Runtime.Serialization.DataMemberAttribute(Name="id")] public string Id;
-        [System.Runtime.Serialization.DataMemberAttribute(Name="url")] public string Url;
-        [System.Runtime.Serialization.DataMemberAttribute(Name="sha256")] public string Sha256;
-        [System.Runtime.Serialization.DataMemberAttribute(Name="size")] public long Size;
+        [DataMember(Name="id")] public string Id;
+        [DataMember(Name="url")] public string Url;
+        [DataMember(Name="sha256")] public string Sha256;
+        [DataMember(Name="size")] public long Size;
     }
 
-    [System.Runtime.Serialization.DataContractAttribute]
+    [DataContract]
     public sealed class SignedEnvelope {
-        [System.Runtime.Serialization.DataMemberAttribute(Name="payload")] public string Payload;
-        [System.Runtime.Serialization.DataMemberAttribute(Name="signature")] public string Signature;
+        [DataMember(Name="payload")] public string Payload;
+        [DataMember(Name="signature")] public string Signature;
     }
 
     public static class FileIntegrity {
-        [System.Runtime.InteropServices.DllImport("kernel32.dll", SetLastError=true)]
+        [DllImport("kernel32.dll", SetLastError=true)]
         static extern IntPtr OpenProcess(uint access, bool inherit, int processId);
 
-        [System.Runtime.InteropServices.DllImport("kernel32.dll", CharSet=System.Runtime.InteropServices.CharSet.Unicode, SetLastError=true)]
+        [DllImport("kernel32.dll", CharSet=CharSet.Unicode, SetLastError=true)]
         static extern bool QueryFullProcessImageName(IntPtr process, uint flags, StringBuilder path, ref int size);
 
-        [System.Runtime.InteropServices.DllImport("kernel32.dll", SetLastError=true)]
+        [DllImport("kernel32.dll", SetLastError=true)]
         static extern bool GetExitCodeProcess(IntPtr process, out uint exitCode);
 
-        [System.Runtime.InteropServices.DllImport("kernel32.dll")]
+        [DllImport("kernel32.dll")]
         static extern bool CloseHandle(IntPtr handle);
 
         static string ProcessImage(int processId) {
             var process = OpenProcess(0x1000, false, processId);
             if (process == IntPtr.Zero) {
-                if (System.Runtime.InteropServices.Marshal.GetLastWin32Error() == 87) return null;
+                if (Marshal.GetLastWin32Error() == 87) return null;
                 throw new IOException("Cannot check an open game window. Close it normally before trying again.");
             }
             try {
