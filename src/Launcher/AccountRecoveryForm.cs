@@ -39,14 +39,14 @@ namespace SeasonSix.Launcher
             Password.TextChanged+=delegate { if(!busy) InvalidateTicket(); };
             Check.Click+=async delegate { await CheckAccountAsync(); };
             Recover.Click+=async delegate { await RecoverAccountAsync(); };
-            FormClosing+=delegate(object s,System.Windows.Forms.FormClosingEventArgs e)
+            FormClosing+=delegate(object s,FormClosingEventArgs e)
             { if(busy) e.Cancel=true; else { Password.Clear(); token=null; } };
         }
         private void InvalidateTicket()
         { token=null; Recover.Enabled=false; }
 
         private void SetBusy(bool value)
-        { busy=value; Account.Enabled=Password.Enabled=Check.Enabled=!value; Recover.Enabled=!value&&!String.IsNullOrEmpty(token); this.UseWaitCursor=value; }
+        { busy=value; Account.Enabled=Password.Enabled=Check.Enabled=!value; Recover.Enabled=!value&&!String.IsNullOrEmpty(token); UseWaitCursor=value; }
 
         internal async Task CheckAccountAsync()
         {
@@ -54,8 +54,7 @@ namespace SeasonSix.Launcher
             InvalidateTicket(); SetBusy(true); Status.Text="Checking your credentials and session…";
             try
             {
-                    var wire = api.CheckAsync(Account.Text, Password.Text);
-                    var r = await wire;
+                    var r = await api.CheckAsync(Account.Text, Password.Text);
                     Password.Clear();
                     if(IsDisposed) return;
                     token=r.Token;
@@ -75,8 +74,7 @@ namespace SeasonSix.Launcher
             var used=token; token=null; SetBusy(true); Status.Text="Saving progress and closing the old session. Please wait…";
             try
             {
-                    var wire = api.ApplyAsync(used);
-                    var r = await wire;
+                    var r = await api.ApplyAsync(used);
                     Status.Text=r.Message ?? "Account recovered. You can log in again now.";
             }
             catch(Exception ex) { Status.Text=ex is InvalidOperationException?ex.Message:"Recovery could not be confirmed. Check again before trying to log in."; }
