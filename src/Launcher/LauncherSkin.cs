@@ -28,7 +28,7 @@ namespace SeasonSix.Launcher
         protected string ClientFolder;
         protected bool? Online;
         protected LauncherNews News = LauncherNews.Default();
-        protected readonly System.Windows.Forms.ContextMenuStrip Menu = new ContextMenuStrip();
+        protected readonly ContextMenuStrip Menu = new ContextMenuStrip();
         private readonly System.Windows.Forms.Timer clock = new System.Windows.Forms.Timer { Interval = 100 };
         private readonly ToolTip tip = new ToolTip();
         private readonly Stopwatch elapsed = Stopwatch.StartNew();
